@@ -39,6 +39,24 @@ namespace Siemens.Automation.Basics.IO.Private
 		};
 
 
+		/// <summary>zlib's return codes that the part streams tell apart.</summary>
+		internal const int Z_STREAM_ERROR = -2;
+		internal const int Z_DATA_ERROR = -3;
+		internal const int Z_MEM_ERROR = -4;
+		internal const int Z_BUF_ERROR = -5;
+		internal const int Z_VERSION_ERROR = -6;
+
+		/// <summary>minizip's unzip return codes.</summary>
+		internal const int UNZ_ERRNO = -1;
+		internal const int UNZ_END_OF_LIST_OF_FILE = -100;
+		internal const int UNZ_INTERNALERROR = -104;
+		internal const int UNZ_CRCERROR = -105;
+
+		/// <summary>The deflate compression method, and zlib's default level.</summary>
+		internal const int Z_DEFLATED = 8;
+		internal const int Z_DEFAULT_COMPRESSION = -1;
+
+
 		internal struct UnzipFilePos
 		{
 			public uint PosInZipDirectory;
@@ -167,8 +185,6 @@ namespace Siemens.Automation.Basics.IO.Private
 			private TesterrorFileFunc m_ZErrorFile;
 			private IntPtr m_Opaque;
 
-			private readonly StreamFunctions m_StreamFunctions;
-
 
 			/// <summary>
 			/// Call this only after the native archive is closed, because it unpins the handle that
@@ -176,9 +192,11 @@ namespace Siemens.Automation.Basics.IO.Private
 			/// </summary>
 			public void Free()
 			{
-				if (this.m_StreamFunctions != null)
+				// The StreamFunctions object is reached through a delegate's Target, because a
+				// field of its type can't be marshalled with the native table.
+				if (this.m_ZReadFile != null)
 				{
-					this.m_StreamFunctions.Dispose();
+					((StreamFunctions)this.m_ZReadFile.Target).Dispose();
 				}
 			}
 
@@ -191,14 +209,14 @@ namespace Siemens.Automation.Basics.IO.Private
 			/// </summary>
 			public ZlibFileFunc(Stream stream)
 			{
-				m_StreamFunctions = new StreamFunctions(stream);
+				var streamFunctions = new StreamFunctions(stream);
 
 				m_Opaque = IntPtr.Zero;
-				m_ZOpenFile = m_StreamFunctions.StreamOpen;
-				m_ZReadFile = m_StreamFunctions.StreamRead;
-				m_ZWriteFile = m_StreamFunctions.StreamWrite;
-				m_ZTellFile = m_StreamFunctions.StreamTell;
-				m_ZSeekFile = m_StreamFunctions.StreamSeek;
+				m_ZOpenFile = streamFunctions.StreamOpen;
+				m_ZReadFile = streamFunctions.StreamRead;
+				m_ZWriteFile = streamFunctions.StreamWrite;
+				m_ZTellFile = streamFunctions.StreamTell;
+				m_ZSeekFile = streamFunctions.StreamSeek;
 				m_ZErrorFile = StreamFunctions.StreamError;
 				m_ZCloseFile = StreamFunctions.StreamClose;
 			}
