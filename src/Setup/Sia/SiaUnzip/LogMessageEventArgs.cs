@@ -7,6 +7,7 @@ namespace Siemens.Automation.Setup.Sia.SiaUnzip
     /// </summary>
     public class LogMessageEventArgs : EventArgs
     {
+        /// <summary>Initializes a new instance of the LogMessageEventArgs class.</summary>
         public LogMessageEventArgs(LogMessageSeverity severity, string text, string context)
         {
             Severity = severity;

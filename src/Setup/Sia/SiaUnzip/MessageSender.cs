@@ -12,6 +12,7 @@ namespace Siemens.Automation.Setup.Sia.SiaUnzip
         /// <summary>The context names, the current one on top.</summary>
         private readonly Stack<string> m_Contexts = new Stack<string>();
 
+        /// <summary>Raised for every message sent.</summary>
         public event LogMessageHandler LogMessageEvent;
 
         /// <summary>
