@@ -12,8 +12,6 @@
  * would mark an entry encrypted without encrypting it. zipOpenNewFileInZip3 therefore refuses a
  * password the same way (ZIP_PARAMERROR); no encryption is written.
  */
-#include <string.h>
-
 /* The headers' own declarations of the entry points defined here are kept out of the way. */
 #define unzGetFilePos minizip_unzGetFilePos
 #define unzGoToFilePos minizip_unzGoToFilePos
@@ -66,25 +64,17 @@ typedef struct
 static zip_fileinfo to_zip_fileinfo(const wrapper_zip_fileinfo *info)
 {
     zip_fileinfo result;
-    memset(&result, 0, sizeof(result));
-    if (info != NULL)
-    {
-        result.tmz_date = info->tmz_date;
-        result.dosDate = info->dosDate;
-        result.internal_fa = info->internal_fa;
-        result.external_fa = info->external_fa;
-    }
+    result.tmz_date = info->tmz_date;
+    result.dosDate = info->dosDate;
+    result.internal_fa = info->internal_fa;
+    result.external_fa = info->external_fa;
     return result;
 }
 
 int unzGetFilePos(unzFile file, wrapper_file_pos *file_pos)
 {
     unz64_file_pos pos;
-    int err;
-
-    if (file_pos == NULL)
-        return UNZ_PARAMERROR;
-    err = unzGetFilePos64(file, &pos);
+    int err = unzGetFilePos64(file, &pos);
     if (err == UNZ_OK)
     {
         file_pos->pos_in_zip_directory = (unsigned int)pos.pos_in_zip_directory;
@@ -97,8 +87,6 @@ int unzGoToFilePos(unzFile file, wrapper_file_pos *file_pos)
 {
     unz64_file_pos pos;
 
-    if (file_pos == NULL)
-        return UNZ_PARAMERROR;
     pos.pos_in_zip_directory = file_pos->pos_in_zip_directory;
     pos.num_of_file = file_pos->num_of_file;
     return unzGoToFilePos64(file, &pos);

@@ -15,6 +15,7 @@ namespace Siemens.Automation.Setup.Sia.SiaUnzip
         /// <summary>The log file, open from the first message written to it.</summary>
         private StreamWriter m_Writer;
 
+        /// <summary>The path of the log file.</summary>
         private string m_FullPath;
 
         /// <summary>
@@ -100,6 +101,9 @@ namespace Siemens.Automation.Setup.Sia.SiaUnzip
             m_Writer.WriteLine(GetMessageText(e));
         }
 
+        /// <summary>
+        /// Closes the log file; the next message opens it again.
+        /// </summary>
         private void Close()
         {
             if (m_Writer != null)
