@@ -1,16 +1,17 @@
 using System.IO;
 using System.IO.Compression;
+using System.Text;
 
 namespace SiaUnzip.Tests
 {
     /// <summary>Makes the zip archives the tests read.</summary>
     internal static class Packages
     {
-        /// <summary>An archive of the given entries: name, content pairs; a null content makes a directory entry.</summary>
+        /// <summary>An archive of the given entries, with Latin-1 names: name, content pairs; a null content makes a directory entry.</summary>
         public static byte[] Zip(params string[] entries)
         {
             var archive = new MemoryStream();
-            using (var zip = new ZipArchive(archive, ZipArchiveMode.Create))
+            using (var zip = new ZipArchive(archive, ZipArchiveMode.Create, false, Encoding.GetEncoding("iso-8859-1")))
             {
                 for (int i = 0; i < entries.Length; i += 2)
                 {

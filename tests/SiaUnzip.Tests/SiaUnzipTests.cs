@@ -39,7 +39,7 @@ namespace SiaUnzip.Tests
         public void ExtractWritesEveryPartWithItsFoldersIntoTheTarget()
         {
             Packages.Create(At("a.isp11"), "a.msp", "first", "sub/", null, "sub/b.txt", "second");
-            Packages.Create(At("b.isp11"), "c.msp", "third");
+            Packages.Create(At("b.isp11"), "c.msp", "third", "café.msp", "latin");
 
             string output;
             Assert.Equal(2, Run(out output, "/x", "out", "a.isp11", "b.isp11"));
@@ -47,6 +47,7 @@ namespace SiaUnzip.Tests
             Assert.Equal("first", File.ReadAllText(At("out/a.msp")));
             Assert.Equal("second", File.ReadAllText(At("out/sub/b.txt")));
             Assert.Equal("third", File.ReadAllText(At("out/c.msp")));
+            Assert.Equal("latin", File.ReadAllText(At("out/café.msp")));
         }
 
         [Fact]
@@ -148,6 +149,13 @@ namespace SiaUnzip.Tests
             Assert.Contains("msiexec.exe (stand-in): patch " + At("temp/_isp_"), output);
             Assert.Equal(1, boxes);
             Assert.Empty(Directory.GetFileSystemEntries(At("temp")));
+
+            // With /x too, the package still goes into its own folder, and only that is deleted.
+            File.WriteAllText(At("temp/unrelated.txt"), "kept");
+            Assert.Equal(1, Run(Program, out output, out boxes, "/x", "/i", "a.isp11"));
+
+            Assert.Contains("msiexec.exe (stand-in): patch " + At("temp/_isp_"), output);
+            Assert.Equal(new[] { At("temp/unrelated.txt") }, Directory.GetFileSystemEntries(At("temp")));
         }
 
         [Fact]

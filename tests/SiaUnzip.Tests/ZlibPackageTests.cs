@@ -89,6 +89,14 @@ namespace SiaUnzip.Tests
             }
 
             Assert.Throws<InvalidOperationException>(() => second.Read(new byte[4], 0, 4));
+
+            using (var package = ZlibPackage.Open(new MemoryStream(), FileMode.Create, FileAccess.Write))
+            {
+                first = package.CreatePart(new Uri("/a.msp", UriKind.Relative), "application/octet-stream").GetStream();
+                package.CreatePart(new Uri("/b.msp", UriKind.Relative), "application/octet-stream").GetStream();
+
+                Assert.Throws<InvalidOperationException>(() => first.Write(new byte[4], 0, 4));
+            }
         }
 
         [Fact]

@@ -27,7 +27,7 @@ namespace Siemens.Automation.Basics.IO.Packaging
         /// <summary>Were the entries of the archive read into the parts.</summary>
         private bool m_PartsRead;
 
-        /// <summary>The part whose entry is open on the handle for reading.</summary>
+        /// <summary>The part whose entry is open on the handle.</summary>
         private ZlibPackagePart m_CurrentPart;
 
         /// <summary>Was the package disposed.</summary>
@@ -85,7 +85,11 @@ namespace Siemens.Automation.Basics.IO.Packaging
             if (m_CurrentPart != null)
             {
                 m_CurrentPart.InvalidateStream();
-                ZlibDllWrapper.UnzCloseCurrentFile(m_ObjectHandle);
+                if (FileOpenAccess == FileAccess.Read)
+                    ZlibDllWrapper.UnzCloseCurrentFile(m_ObjectHandle);
+                else
+                    ZlibDllWrapper.ZipCloseFileInZip(m_ObjectHandle);
+
                 m_CurrentPart = null;
             }
         }

@@ -178,6 +178,10 @@ namespace Siemens.Automation.Basics.IO.Packaging
             }
             else
             {
+                // Opening a new entry closes the one open on the shared handle, so that part's
+                // stream is invalidated first.
+                container.CloseCurrentPart();
+
                 byte[] contentType = ZlibDllWrapper.StringToByteArray(m_ContentType);
 
                 if (String.IsNullOrEmpty(password))
@@ -218,6 +222,8 @@ namespace Siemens.Automation.Basics.IO.Packaging
                                                                  , 0
                                                                  );
                 }
+
+                container.SetCurrentPart(this);
             }
 
             // Only negative codes are failures. Zero and positive results let the stream be
@@ -315,7 +321,7 @@ namespace Siemens.Automation.Basics.IO.Packaging
             private readonly bool m_Writing;
 
             /// <summary>Contains the current position in the stream.</summary>
-            private readonly long m_Position;
+            private long m_Position;
 
             /// <summary>Zip "file" handle.</summary>
             private readonly IntPtr m_ZipHandle;
@@ -451,6 +457,7 @@ namespace Siemens.Automation.Basics.IO.Packaging
                 if (errorCode > 0)
                 {
                     Array.Copy(arrayTmp, 0, array, offset, errorCode);
+                    m_Position += errorCode;
                 }
 
                 // Problems with the data or its checksum throw InvalidDataException. Other
@@ -530,7 +537,10 @@ namespace Siemens.Automation.Basics.IO.Packaging
                 int errorCode = ZlibDllWrapper.ZipWriteInFileInZip(m_ZipHandle, arrayTmp, (uint) count);
 
                 if (errorCode > -1)
+                {
+                    m_Position += count;
                     return;
+                }
 
                 switch (errorCode)
                 {
@@ -560,8 +570,8 @@ namespace Siemens.Automation.Basics.IO.Packaging
             /// <summary>Makes sure no access is possible after this stream is closed.</summary>
             internal void Invalidate()
             {
-                // This is set when the package closes. After it, Read, Write, Flush and Position
-                // throw InvalidOperationException.
+                // This is set when the package closes or another entry is opened on the handle.
+                // After it, Read, Write, Flush and Position throw InvalidOperationException.
                 m_Invalid = true;
             }
 

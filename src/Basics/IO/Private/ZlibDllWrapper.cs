@@ -590,13 +590,13 @@ namespace Siemens.Automation.Basics.IO.Private
 
 		/// <summary>
 		/// The bytes are read as a C string and stop at the first zero. For example, {0x41, 0x42,
-		/// 0x00, 0x43} yields "AB". The StringBuilder's maximum capacity equals the array length,
+		/// 0x00, 0x43} yields "AB". The StringBuilder starts with the array length as its capacity,
 		/// which is enough because at most length chars are appended.
 		/// </summary>
 		internal static string ByteArrayToString(byte[] array)
 		{
 			int length = array.Length;
-			var sb = new StringBuilder(0, length);
+			var sb = new StringBuilder(length);
 
 			for (int i = 0; i < length; ++i)
 			{
@@ -614,16 +614,16 @@ namespace Siemens.Automation.Basics.IO.Private
 
 		/// <summary>
 		/// This follows the same zero-terminated rule as ByteArrayToString, for the sbyte name
-		/// buffer filled by unzGetCurrentFileInfo.
+		/// buffer filled by unzGetCurrentFileInfo. Each byte is read unsigned, as a Latin-1 character.
 		/// </summary>
 		internal static string SByteArrayToString(sbyte[] array)
 		{
 			int length = array.Length;
-			var sb = new StringBuilder(0, length);
+			var sb = new StringBuilder(length);
 
 			for (int i = 0; i < length; ++i)
 			{
-				char val = (char)array[i];
+				char val = (char)(byte)array[i];
 
 				if (val == 0)
 					break;

@@ -430,8 +430,9 @@ namespace Siemens.Automation.Setup.Sia.SiaUnzip
                 {
 
                     // unzipping of .isp* into a unique folder to avoid colliding
-                    // directory names in different SIA context (A, Sb/c)
-                    if (!noguid)
+                    // directory names in different SIA context (A, Sb/c); installing always
+                    // does, because the folder is deleted afterwards
+                    if (!noguid || Do_install)
                     {
                         // "N" format is not used, so the folder name has the form
                         // _isp_xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx.
@@ -469,7 +470,7 @@ namespace Siemens.Automation.Setup.Sia.SiaUnzip
                 }
                 catch (Exception ex)
                 {
-                    RaiseLogMessage(ex.Message);
+                    RaiseLogMessage(LogMessageSeverity.Error, ex.Message);
                 }
 
                 RaiseLogMessage(LogMessageSeverity.Footer, "FILE DONE. Result: " +
@@ -554,6 +555,7 @@ namespace Siemens.Automation.Setup.Sia.SiaUnzip
 
 
                 retcode = myProcess.ExitCode;
+                myProcess.Close();
             }
             catch (Exception ex)
             {
