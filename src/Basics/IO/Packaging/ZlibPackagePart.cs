@@ -372,7 +372,7 @@ namespace Siemens.Automation.Basics.IO.Packaging
                 get { throw new NotSupportedException("The property Length is not supported."); }
             }
 
-            /// <summary>When overridden in a derived class, gets or sets the position within the current stream (not supported).</summary>
+            /// <summary>When overridden in a derived class, gets or sets the position within the current stream (setting it is not supported).</summary>
             /// <returns>The current position within the stream.</returns>
             public override long Position
             {
