@@ -543,21 +543,21 @@ namespace Siemens.Automation.Basics.IO.Private
 		/// </summary>
 		public static void Validate(int retVal)
 		{
-			// -5 is zlib's buffer error, meaning no progress was possible with the current
+			// Z_BUF_ERROR is zlib's buffer error, meaning no progress was possible with the current
 			// buffers. It is left to the caller as a retry condition rather than thrown. Zero and
 			// positive codes, such as stream end, also pass.
-			if ((retVal < 0) && (retVal != -5))
+			if ((retVal < 0) && (retVal != Z_BUF_ERROR))
 			{
 				string message;
 				switch (retVal)
 				{
-					case -2:
+					case Z_STREAM_ERROR:
 						message = "A stream error during decompression."; break;
-					case -3:
+					case Z_DATA_ERROR:
 						message = "A data error during decompression."; break;
-					case -4:
+					case Z_MEM_ERROR:
 						message = "A memory error during decompression."; break;
-					case -6:
+					case Z_VERSION_ERROR:
 						message = "A version error during decompression."; break;
 					case -7:
 						message = "A dictionary is needed but missing."; break;
