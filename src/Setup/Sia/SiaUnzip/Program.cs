@@ -62,7 +62,6 @@ namespace Siemens.Automation.Setup.Sia.SiaUnzip
                 files = System.IO.Directory.GetFiles(szAppPath);
                 foreach (string file in files)
                 {
-                    string ext = Path.GetExtension(file);
                     if (string.Compare(Path.GetFileName(file), "sia2.exe", StringComparison.OrdinalIgnoreCase) == 0)
                     {
                         isSiaAvailable = true;
