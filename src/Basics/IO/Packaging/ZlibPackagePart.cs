@@ -36,7 +36,7 @@ namespace Siemens.Automation.Basics.IO.Packaging
         /// <summary>Zip stream.</summary>
         private ZipStream m_ZipStream;
 
-        /// <summary>Initializes a new instance of the ZipPackagePart class for an unexisting part (when creating new).</summary>
+        /// <summary>Initializes a new instance of the ZlibPackagePart class for an unexisting part (when creating new).</summary>
         /// <param name="container">Package that owns the part.</param>
         /// <param name="uri">URI of the part.</param>
         /// <param name="contentType">Content type.</param>
@@ -59,7 +59,7 @@ namespace Siemens.Automation.Basics.IO.Packaging
             m_Comment = String.Empty;
         }
 
-        /// <summary>Initializes a new instance of the ZipPackagePart class for an existing part (when reading).</summary>
+        /// <summary>Initializes a new instance of the ZlibPackagePart class for an existing part (when reading).</summary>
         /// <param name="container">The container of the part.</param>
         /// <param name="uri">Uri of the part.</param>
         /// <param name="locatePart">Position zip to the file of the part.</param>
@@ -93,7 +93,7 @@ namespace Siemens.Automation.Basics.IO.Packaging
             m_Comment = String.Empty;
         }
 
-        /// <summary>Initializes a new container-based instance of the ZipPackagePart class.</summary>
+        /// <summary>Initializes a new container-based instance of the ZlibPackagePart class.</summary>
         /// <param name="container">Container.</param>
         /// <remarks>Used for constructing the root element.</remarks>
         internal ZlibPackagePart(ZlibPackage container)
