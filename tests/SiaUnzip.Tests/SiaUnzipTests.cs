@@ -226,7 +226,7 @@ namespace SiaUnzip.Tests
                     if (DateTime.Now > deadline)
                     {
                         process.Kill();
-                        Assert.True(false, "The program did not end: " + reading.Result);
+                        Assert.Fail("The program did not end: " + reading.Result);
                     }
                     var box = Xdotool("search --name \"developer install\"");
                     if (box.Length > 0)
